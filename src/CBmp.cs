@@ -110,7 +110,7 @@ namespace LMUtilRes11
                 fs.Read(tmp, 0, bytes);
                 using (var ms = new MemoryStream(tmp))
                 {
-                    m_bmp = new Bitmap(ms);
+                    m_bmp = (Bitmap)Image.FromStream(ms);
                 }
             }
         }
@@ -976,8 +976,8 @@ namespace LMUtilRes11
                 return a;
             }
 
-            // Walks a grid with the image's own size as step until the w by h area is covered.
-            // Draw is called only where the condition below holds.
+            // Walks a grid with the image's own size as step from the offset until the w by h area
+            // is covered, and draws each tile that reaches into the area.
             int x, y, stepx = m_bmp.Width, stepy;
             stepy = m_bmp.Height;
             x = checked(0 - stepx);
@@ -988,9 +988,9 @@ namespace LMUtilRes11
                 do
                 {
                     y = checked(y + stepy);
-                    if (checked(offsetx + x + stepx == 0 && offsety + y + stepy == 0))
+                    if (checked(offsetx + x + stepx > 0 && offsety + y + stepy > 0))
                     {
-                        Draw(gc, offsetx, offsety);
+                        Draw(gc, checked(offsetx + x), checked(offsety + y));
                     }
                 }
                 while (checked(y + stepy) < h);

@@ -103,15 +103,14 @@ namespace LMUtilRes11
 
         {
             // The whole file is read into memory so the file handle is closed once loading ends.
+            // The memory stream stays open, as GDI+ reads from it for the bitmap's lifetime.
             using (var fs = new FileStream(fname, FileMode.Open, FileAccess.Read))
             {
                 int bytes = checked((int)fs.Length);
                 var tmp = new byte[checked(bytes + 1)];
                 fs.Read(tmp, 0, bytes);
-                using (var ms = new MemoryStream(tmp))
-                {
-                    m_bmp = (Bitmap)Image.FromStream(ms);
-                }
+                var ms = new MemoryStream(tmp);
+                m_bmp = (Bitmap)Image.FromStream(ms);
             }
         }
 
@@ -123,26 +122,31 @@ namespace LMUtilRes11
             if (!Active())
                 return;
             var fs = new FileStream(fname, FileMode.Create, FileAccess.Write);
-            // Formats outside this list, including Png itself, are written as PNG.
-            if (ReferenceEquals(format, ImageFormat.Bmp) | ReferenceEquals(format, ImageFormat.Emf)
-                                                         | ReferenceEquals(format, ImageFormat.Exif) | ReferenceEquals(format, ImageFormat.Gif)
-                                                         | ReferenceEquals(format, ImageFormat.Icon) |
-                                                         ReferenceEquals(format, ImageFormat.Jpeg) | ReferenceEquals(format, ImageFormat.Tiff)
-                                                         | ReferenceEquals(format, ImageFormat.Wmf))
+            try
             {
-                m_bmp.Save(fs, format);
-            }
-            else
-            {
-                m_bmp.Save(fs, ImageFormat.Png);
-            }
+                // Formats outside this list, including Png itself, are written as PNG.
+                if (ReferenceEquals(format, ImageFormat.Bmp) | ReferenceEquals(format, ImageFormat.Emf)
+                                                             | ReferenceEquals(format, ImageFormat.Exif) | ReferenceEquals(format, ImageFormat.Gif)
+                                                             | ReferenceEquals(format, ImageFormat.Icon) |
+                                                             ReferenceEquals(format, ImageFormat.Jpeg) | ReferenceEquals(format, ImageFormat.Tiff)
+                                                             | ReferenceEquals(format, ImageFormat.Wmf))
+                {
+                    m_bmp.Save(fs, format);
+                }
+                else
+                {
+                    m_bmp.Save(fs, ImageFormat.Png);
+                }
 
-            // The stream is closed here and not by a using block. An exception from Save leaves it
-            // open.
-            fs.Flush();
-            fs.Close();
-            fs.Dispose();
-            fs = null;
+                fs.Flush();
+            }
+            finally
+            {
+                // The stream is closed even when Save throws.
+                fs.Close();
+                fs.Dispose();
+                fs = null;
+            }
         }
 
         public void FromHBitmap(IntPtr hbitmap)
@@ -370,6 +374,7 @@ namespace LMUtilRes11
             }
 
             g.DrawImage(m_bmp, 0, 0, newW, newH);
+            g.Dispose();
             // The old bitmap is disposed only after it has been drawn into the new one.
             m_bmp.Dispose();
             m_bmp = null;
@@ -398,8 +403,7 @@ namespace LMUtilRes11
 
         /// <summary>
         /// Reentrant lock. Only the first call runs LockBits. Nested calls return the same Scan0
-        /// and ignore pf, so the format of the first call wins. ReadOnly mode is requested, yet the
-        /// callers below also write through Scan0.
+        /// and ignore pf, so the format of the first call wins. Writes through Scan0 are kept.
         /// </summary>
         public IntPtr Lock(PixelFormat pf)
         {
@@ -424,7 +428,7 @@ namespace LMUtilRes11
                     r.Height = m_bmp.Height;
                     try
                     {
-                        m_bmdata = m_bmp.LockBits(r, ImageLockMode.ReadOnly, pf);
+                        m_bmdata = m_bmp.LockBits(r, ImageLockMode.ReadWrite, pf);
                     }
                     catch (Exception ex)
                     {
@@ -549,7 +553,7 @@ namespace LMUtilRes11
             int r2 = 0, g2 = 0, b2 = 0;
             int rtmp = 0, gtmp = 0, btmp = 0;
             int r3 = 0, g3 = 0, b3 = 0;
-            double t1 = default, t2 = default, ttmp = default, t3 = 255d;
+            double t1 = default, t2 = default, ttmp = default, t3 = 0d;
             double ratio;
             byte alpha;
             var a = default(Bitmap);
@@ -643,6 +647,7 @@ namespace LMUtilRes11
 
                         if (!(rect.Width == wm) | !(rect.Height == hm))
                         {
+                            mn.bitmapmask.Clear();
                             mn.bitmapmask = null;
                             mn.bits = default;
                         }
@@ -860,6 +865,7 @@ namespace LMUtilRes11
             }
 
             a = bmpDest.GetCopyBitmap();
+            bmpDest.Clear();
             return a;
         }
 
@@ -907,6 +913,7 @@ namespace LMUtilRes11
             int hm = mask.bitmapmask.Height;
             if (!(rect.Width == wm) | !(rect.Height == hm))
             {
+                mask.bitmapmask.Clear();
                 mask.bitmapmask = null;
                 a = bmpSrc.m_bmp;
                 return a;
@@ -947,6 +954,7 @@ namespace LMUtilRes11
             bmpSrc = null;
             bmpResult.Unlock();
             a = bmpResult.GetCopyBitmap();
+            bmpResult.Clear();
             return a;
         }
 

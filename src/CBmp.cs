@@ -47,11 +47,9 @@ namespace LMUtilRes11
 
         public Graphics GetGraphics()
         {
-            Graphics a = default;
             if (!Active())
                 return null;
-            a = Graphics.FromImage(m_bmp);
-            return a;
+            return Graphics.FromImage(m_bmp);
         }
 
         public Bitmap GetCopyBitmap()
@@ -192,34 +190,34 @@ namespace LMUtilRes11
 
         public bool Active()
         {
-            bool a;
+            bool result;
             if (m_bmp is null)
             {
-                a = false;
+                result = false;
             }
             else
             {
-                a = true;
+                result = true;
             }
 
-            return a;
+            return result;
         }
 
         public int Width
         {
             get
             {
-                int a;
+                int result;
                 if (!Active())
                 {
-                    a = 0;
+                    result = 0;
                 }
                 else
                 {
-                    a = m_bmp.Width;
+                    result = m_bmp.Width;
                 }
 
-                return a;
+                return result;
             }
         }
 
@@ -227,17 +225,17 @@ namespace LMUtilRes11
         {
             get
             {
-                int a;
+                int result;
                 if (!Active())
                 {
-                    a = 0;
+                    result = 0;
                 }
                 else
                 {
-                    a = m_bmp.Height;
+                    result = m_bmp.Height;
                 }
 
-                return a;
+                return result;
             }
         }
 
@@ -245,12 +243,10 @@ namespace LMUtilRes11
         {
             get
             {
-                IntPtr a;
                 // Reads the lock data, so this is only meaningful between Lock and Unlock.
                 if ((Active()) == false)
                     return default;
-                a = m_bmdata.Scan0;
-                return a;
+                return m_bmdata.Scan0;
             }
         }
 
@@ -258,11 +254,9 @@ namespace LMUtilRes11
         {
             get
             {
-                int a;
                 if ((Active()) == false)
                     return 0;
-                a = m_bmdata.Stride;
-                return a;
+                return m_bmdata.Stride;
             }
         }
 
@@ -407,11 +401,11 @@ namespace LMUtilRes11
         /// </summary>
         public IntPtr Lock(PixelFormat pf)
         {
-            IntPtr a = default;
+            IntPtr result = default;
             Rectangle r = default;
             if (!Active())
             {
-                a = default;
+                result = default;
             }
             else
             {
@@ -420,7 +414,7 @@ namespace LMUtilRes11
                 m_datalock -= 1;
                 if (m_datalock != -1)
                 {
-                    a = m_bmdata.Scan0;
+                    result = m_bmdata.Scan0;
                 }
                 else
                 {
@@ -433,15 +427,14 @@ namespace LMUtilRes11
                     catch (Exception ex)
                     {
                         // The counter stays decremented here even though no lock was taken.
-                        a = default;
-                        return a;
+                        return default;
                     }
 
-                    a = m_bmdata.Scan0;
+                    result = m_bmdata.Scan0;
                 }
             }
 
-            return a;
+            return result;
         }
 
         public void Unlock()
@@ -556,7 +549,7 @@ namespace LMUtilRes11
             double t1 = default, t2 = default, ttmp = default, t3 = 0d;
             double ratio;
             byte alpha;
-            var a = default(Bitmap);
+            var result = default(Bitmap);
             int nmask = list.Count();
             var m1 = default(CMask); // mask 0
             var m2 = default(CMask); // mask 1
@@ -585,8 +578,7 @@ namespace LMUtilRes11
                 }
                 catch (Exception ex)
                 {
-                    a = null;
-                    return a;
+                    return null;
                 }
 
                 rect.Width = bmps.Width;
@@ -626,8 +618,7 @@ namespace LMUtilRes11
                     }
                     catch (Exception ex)
                     {
-                        a = null;
-                        return a;
+                        return null;
                     }
 
                     if (!mn.bitmapmask.Active())
@@ -707,8 +698,7 @@ namespace LMUtilRes11
             }
             catch (Exception ex)
             {
-                a = null;
-                return a;
+                return null;
             }
 
             bmpDest.Lock(PixelFormat.Format32bppArgb);
@@ -864,9 +854,9 @@ namespace LMUtilRes11
                 }
             }
 
-            a = bmpDest.GetCopyBitmap();
+            result = bmpDest.GetCopyBitmap();
             bmpDest.Clear();
-            return a;
+            return result;
         }
 
         /// <summary>
@@ -876,21 +866,19 @@ namespace LMUtilRes11
         /// </summary>
         public Bitmap RebuildPNGfromJPGND(int wdest, int hdest, CMask[] list, string src)
         {
-            Bitmap a;
+            Bitmap result;
             CBmp bmpSrc;
             CMask mask;
             Rectangle rect = default;
             if (list.Count() != 1)
             {
-                a = null;
-                return a;
+                return null;
             }
 
             bmpSrc = new CBmp(src);
             if (!bmpSrc.Active())
             {
-                a = null;
-                return a;
+                return null;
             }
 
             mask = list[0];
@@ -903,8 +891,7 @@ namespace LMUtilRes11
                 mask.bitmapmask = null;
                 // The source bitmap is handed out directly here, so bmpSrc must not be cleared
                 // afterwards.
-                a = bmpSrc.m_bmp;
-                return a;
+                return bmpSrc.m_bmp;
             }
 
             rect.Width = bmpSrc.Width;
@@ -915,8 +902,7 @@ namespace LMUtilRes11
             {
                 mask.bitmapmask.Clear();
                 mask.bitmapmask = null;
-                a = bmpSrc.m_bmp;
-                return a;
+                return bmpSrc.m_bmp;
             }
 
             int width = rect.Width;
@@ -953,9 +939,9 @@ namespace LMUtilRes11
             bmpSrc.Clear();
             bmpSrc = null;
             bmpResult.Unlock();
-            a = bmpResult.GetCopyBitmap();
+            result = bmpResult.GetCopyBitmap();
             bmpResult.Clear();
-            return a;
+            return result;
         }
 
         /// <summary>
@@ -977,11 +963,9 @@ namespace LMUtilRes11
 
         public bool DrawMosaic(Graphics gc, int offsetx, int offsety, int w, int h)
         {
-            bool a;
             if (!Active())
             {
-                a = false;
-                return a;
+                return false;
             }
 
             // Walks a grid with the image's own size as step from the offset until the w by h area
@@ -1004,8 +988,7 @@ namespace LMUtilRes11
                 while (checked(y + stepy) < h);
             }
             while (checked(x + stepx) < w);
-            a = true;
-            return a;
+            return true;
         }
     }
 }

@@ -558,15 +558,10 @@ namespace LMUtilRes11
             CBmp bmps = null;
             int index;
             var datas = default(IntPtr);
-            datas = (IntPtr)0;
-            m1 = null;
-            m2 = null;
-            mn = null;
             var bmpDest = default(CBmp);
             int y = default;
             int x = default;
             var tempColor = default(CMaskColor);
-            int nc;
             int val;
             // A source of the form "Value:N" means a constant gray N for every pixel. The 6 is the
             // length of that prefix. N must fit in a byte or the checked cast throws.
@@ -596,7 +591,7 @@ namespace LMUtilRes11
             index = 0;
             while (index <= nmaskm1)
             {
-                mn = (CMask)list[index];
+                mn = list[index];
                 if (index == 0)
                 {
                     m1 = mn;
@@ -709,7 +704,7 @@ namespace LMUtilRes11
                 for (x = 0; x <= rwm1; x = checked(x + 1))
                 {
                     // In constant mode datas stays zero and pixel keeps the parsed value.
-                    if ((int)datas != 0)
+                    if (datas != IntPtr.Zero)
                     {
                         pixel = Marshal.ReadByte(datas, checked(y * bmps.Stride + x * 3));
                     }
@@ -745,9 +740,8 @@ namespace LMUtilRes11
                             t1 = checked(pixel - 127) / 127d;
                         }
 
-                        nc = checked(nmask - 1);
                         index = 0;
-                        while (index <= nc)
+                        while (index <= nmaskm1)
                         {
                             if (index == 0)
                             {
@@ -759,7 +753,7 @@ namespace LMUtilRes11
                             }
                             else
                             {
-                                mn = (CMask)list[index];
+                                mn = list[index];
                             }
 
                             tempColor = mn.maskcolor;
@@ -835,11 +829,10 @@ namespace LMUtilRes11
             }
 
             bmpDest.Unlock();
-            int nmaskm1a10 = checked(nmask - 1);
             index = 0;
-            while (index <= nmaskm1a10)
+            while (index <= nmaskm1)
             {
-                mn = (CMask)list[index];
+                mn = list[index];
                 if (mn.bitmapmask != null)
                 {
                     mn.bitmapmask.Unlock();
@@ -912,10 +905,10 @@ namespace LMUtilRes11
             bmpSrc.Lock(PixelFormat.Format24bppRgb);
             mask.bitmapmask.Lock(PixelFormat.Format24bppRgb);
             int hm1 = checked(height - 1);
-            for (int i = 0, loopTo = hm1; i <= loopTo; i = checked(i + 1))
+            for (int i = 0; i <= hm1; i = checked(i + 1))
             {
                 int wm1 = checked(width - 1);
-                for (int j = 0, loopTo1 = wm1; j <= loopTo1; j = checked(j + 1))
+                for (int j = 0; j <= wm1; j = checked(j + 1))
                 {
                     var color = default(byte);
                     int k = checked(i * bmpSrc.Stride + j * 3);

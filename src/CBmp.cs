@@ -98,7 +98,6 @@ namespace LMUtilRes11
         }
 
         private void LoadViaMicrosoft(string fname)
-
         {
             // The whole file is read into memory so the file handle is closed once loading ends.
             // The memory stream stays open, as GDI+ reads from it for the bitmap's lifetime.
@@ -244,7 +243,7 @@ namespace LMUtilRes11
             get
             {
                 // Reads the lock data, so this is only meaningful between Lock and Unlock.
-                if ((Active()) == false)
+                if (!Active())
                     return default;
                 return m_bmdata.Scan0;
             }
@@ -254,7 +253,7 @@ namespace LMUtilRes11
         {
             get
             {
-                if ((Active()) == false)
+                if (!Active())
                     return 0;
                 return m_bmdata.Stride;
             }
@@ -322,7 +321,6 @@ namespace LMUtilRes11
         {
             var r = new Rectangle();
             if (Active())
-
             {
                 GetBmpBestFitRect(w, h, ref r);
                 checked
@@ -465,7 +463,6 @@ namespace LMUtilRes11
             // At or below cliptrans the result is fully transparent black. This also keeps the
             // divisions below away from a zero t3.
             if (t3 <= cliptrans)
-
             {
                 r3 = 0;
                 g3 = 0;
@@ -875,9 +872,7 @@ namespace LMUtilRes11
             }
 
             mask = list[0];
-            {
-                mask.bitmapmask = new CBmp(mask.filename);
-            }
+            mask.bitmapmask = new CBmp(mask.filename);
 
             if (!mask.bitmapmask.Active())
             {
@@ -942,7 +937,6 @@ namespace LMUtilRes11
         /// input uses the colour blend. A failed build leaves the object inactive.
         /// </summary>
         public void ApplyMaskColor(int w, int h, CMask[] list, string src)
-
         {
             Clear();
             if (src.IndexOf("jpgnd") >= 0 & list.Count() == 1)
